@@ -20,7 +20,7 @@ using System.Windows.Forms;
 
 static class Programa
 {
-    public const string Base = "https://updates.example/descargas/actual/";
+    public static string Base = Environment.GetEnvironmentVariable("PRILEVIK_BASE") ?? "https://updates.example/descargas/actual/";
     public static string Carpeta = AppDomain.CurrentDomain.BaseDirectory;
 
     [STAThread]
