@@ -131,7 +131,7 @@ public class PruebasActualizador
 
     static string Carpeta(string[] archivos)
     {
-        string c = Path.Combine(Path.GetTempPath(), "prilevik-" + Guid.NewGuid().ToString("N"), "juego");
+        string c = Path.Combine(Path.GetTempPath(), "prilevik-" + Guid.NewGuid().ToString("N"), "carpeta");
         Directory.CreateDirectory(c);
         for (int i = 0; i < archivos.Length; i += 2)
         {
