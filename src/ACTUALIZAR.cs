@@ -251,7 +251,7 @@ class Ventana : Form
     void AbrirJuego()
     {
         try { Process.Start(new ProcessStartInfo(Path.Combine(Programa.Carpeta, "PRILEVIK.exe")) { WorkingDirectory = Programa.Carpeta }); }
-        catch { }
+        catch (Exception e) { MessageBox.Show(this, "No se pudo abrir el juego: " + e.Message, "PRILEVIK", MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
 }
 
@@ -331,7 +331,7 @@ static class Motor
         string juego = Path.Combine(carpeta, "PRILEVIK.exe");
         // Polls at most 60 times with 500 ms between tries, so about 30 seconds; after that the
         // copy goes ahead even if the game is still running, and File.Copy can then fail on a
-        // locked file.
+        // locked file, which undoes the install below.
         for (int i = 0; i < 60; i++)
         {
             bool abierto = false;
@@ -350,6 +350,8 @@ static class Motor
         // Compared against each target path so the running updater is never overwritten; Windows
         // keeps a running exe locked.
         string yo = Process.GetCurrentProcess().MainModule.FileName;
+        // Paths already replaced, with their backup (null for a new file), to undo on a failure.
+        var hechos = new Dictionary<string, string>();
         foreach (var a in faltan)
         {
             string de = Dentro(prep, a.Ruta);
@@ -360,17 +362,30 @@ static class Motor
                 File.Copy(de, a2 + ".nuevo", true);
                 continue;
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(a2));
-            // The previous copy goes to "respaldo" with the same relative path before being
-            // replaced; new files get no backup, and an older backup of the same path is
-            // overwritten.
-            if (File.Exists(a2))
+            try
             {
-                string r = Dentro(backup, a.Ruta);
-                Directory.CreateDirectory(Path.GetDirectoryName(r));
-                File.Copy(a2, r, true);
+                Directory.CreateDirectory(Path.GetDirectoryName(a2));
+                // The previous copy goes to "respaldo" with the same relative path before being
+                // replaced; new files get no backup, and an older backup of the same path is
+                // overwritten.
+                if (File.Exists(a2))
+                {
+                    string r = Dentro(backup, a.Ruta);
+                    Directory.CreateDirectory(Path.GetDirectoryName(r));
+                    File.Copy(a2, r, true);
+                    hechos[a2] = r;
+                }
+                else hechos[a2] = null;
+                File.Copy(de, a2, true);
             }
-            File.Copy(de, a2, true);
+            catch
+            {
+                // A file that fails (locked, or the game still open) undoes the whole install:
+                // replaced files come back from "respaldo" and new ones are deleted.
+                foreach (var h in hechos)
+                    try { if (h.Value != null) File.Copy(h.Value, h.Key, true); else File.Delete(h.Key); } catch { }
+                throw;
+            }
         }
         try { Directory.Delete(prep, true); } catch { }
     }
