@@ -31,7 +31,7 @@ static class Programa
         // modo prueba sin ventana: baja/actualiza y anota el resultado
         if (Array.IndexOf(args, "--probar") >= 0)
         {
-            var log = new System.Text.StringBuilder();
+            var log = new StringBuilder();
             try
             {
                 log.AppendLine("local " + VersionLocal());
@@ -45,7 +45,7 @@ static class Programa
                 log.AppendLine("OK");
             }
             catch (Exception e) { log.AppendLine("ERROR " + e); }
-            System.IO.File.WriteAllText(System.IO.Path.Combine(Carpeta, "actualizacion.log"), log.ToString());
+            File.WriteAllText(Path.Combine(Carpeta, "actualizacion.log"), log.ToString());
             return;
         }
         Application.EnableVisualStyles();
