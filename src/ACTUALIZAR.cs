@@ -167,14 +167,14 @@ class Ventana : Form
     {
         try
         {
-            string ab = Programa.Bajar("version.txt").Replace("\r", "");
-            string[] ver = ab.Split('\n');
+            string texto = Programa.Bajar("version.txt").Replace("\r", "");
+            string[] lineas = texto.Split('\n');
             // The first line of version.txt is the version; everything after it is the release
             // notes. A malformed first line throws and lands in the catch below.
-            remota = new Version(ver[0].Trim());
+            remota = new Version(lineas[0].Trim());
             Version local = Programa.VersionLocal();
             var nov = new StringBuilder();
-            for (int i = 1; i < ver.Length; i++) nov.AppendLine(ver[i]);
+            for (int i = 1; i < lineas.Length; i++) nov.AppendLine(lineas[i]);
             EnVentana(delegate
             {
                 if (remota > local)
@@ -355,28 +355,28 @@ static class Motor
         foreach (var a in faltan)
         {
             string de = Dentro(prep, a.Ruta);
-            string a2 = Dentro(carpeta, a.Ruta);
-            if (string.Equals(a2, yo, StringComparison.OrdinalIgnoreCase))
+            string destino = Dentro(carpeta, a.Ruta);
+            if (string.Equals(destino, yo, StringComparison.OrdinalIgnoreCase))
             {
                 // el actualizador no se puede pisar mientras corre: se deja al lado como .nuevo
-                File.Copy(de, a2 + ".nuevo", true);
+                File.Copy(de, destino + ".nuevo", true);
                 continue;
             }
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(a2));
+                Directory.CreateDirectory(Path.GetDirectoryName(destino));
                 // The previous copy goes to "respaldo" with the same relative path before being
                 // replaced; new files get no backup, and an older backup of the same path is
                 // overwritten.
-                if (File.Exists(a2))
+                if (File.Exists(destino))
                 {
                     string r = Dentro(backup, a.Ruta);
                     Directory.CreateDirectory(Path.GetDirectoryName(r));
-                    File.Copy(a2, r, true);
-                    hechos[a2] = r;
+                    File.Copy(destino, r, true);
+                    hechos[destino] = r;
                 }
-                else hechos[a2] = null;
-                File.Copy(de, a2, true);
+                else hechos[destino] = null;
+                File.Copy(de, destino, true);
             }
             catch
             {
